@@ -6,7 +6,6 @@ using Discord.Commands;
 using Discord.WebSocket;
 using Microsoft.Extensions.DependencyInjection;
 using YoutubeExplode;
-using YoutubeExplode.Models.MediaStreams;
 
 namespace Sydabex
 {

@@ -12,7 +12,8 @@ using Discord.Commands;
 using Discord.WebSocket;
 using Microsoft.Extensions.DependencyInjection;
 using YoutubeExplode;
-using YoutubeExplode.Models.MediaStreams;
+using YoutubeExplode.Videos;
+using YoutubeExplode.Videos.Streams;
 using YoutubeSearch;
 
 namespace Sydabex
@@ -28,8 +29,8 @@ namespace Sydabex
         /// Replay and repeat state is kept in files named "&lt;guildId&gt;.replay.txt" and
         /// "&lt;guildId&gt;.repeat.txt" under this folder.
         /// </summary>
-        public readonly string lastplaypath = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + @"\replay\";
-        public readonly string youdownloadpath = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + @"\down\";
+        public readonly string lastplaypath = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + "/replay/";
+        public readonly string youdownloadpath = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + "/down/";
         /// <summary>
         /// Volume is read only when ffmpeg starts, so a change applies to the next track, not the
         /// one playing.
@@ -133,7 +134,7 @@ namespace Sydabex
             // CreatePCMStream expects.
             return Process.Start(new ProcessStartInfo
             {
-                FileName = "ffmpeg.exe",
+                FileName = "ffmpeg",
                 Arguments = $@"-hide_banner -loglevel panic -i ""{path}"" -vn -filter:a ""volume = {vol}"" -ac 2 -f s16le -ar 48000 pipe:1",
                 UseShellExecute = false,
                 RedirectStandardOutput = true
@@ -146,15 +147,15 @@ namespace Sydabex
         public async Task YoutubeExDL(IGuild guild, IVoiceChannel target, IMessageChannel channel, string url,string queue="")
         {
             var client = new YoutubeClient();
-            YoutubeClient.TryParseVideoId(url, out string id);
+            var id = VideoId.TryParse(url);
             try
             {
                 // Get video info
-                var videoInfo = await client.GetVideoAsync(id);
+                var videoInfo = await client.Videos.GetAsync(id.Value);
                 
-                var streamInfoSet = await client.GetVideoMediaStreamInfosAsync(id);
+                var streamInfoSet = await client.Videos.Streams.GetManifestAsync(id.Value);
                 // Select streams
-                var streamInfo = streamInfoSet.Muxed.WithHighestVideoQuality();
+                var streamInfo = streamInfoSet.GetMuxedStreams().TryGetWithHighestVideoQuality();
                 //Determine filename
                 var fileName = $"{videoInfo.Id}.{streamInfo.VideoQuality}.mp4";
                 string filePath = $"{youdownloadpath}{fileName}";
@@ -167,7 +168,7 @@ namespace Sydabex
                 }
                 await channel.SendMessageAsync($"Starting download of {videoInfo.Title}");
                 // Download stream
-                await client.DownloadMediaStreamAsync(streamInfo, filePath);
+                await client.Videos.Streams.DownloadAsync(streamInfo, filePath);
                 await channel.SendMessageAsync($"{videoInfo.Title} has finished downloading.");
                 
                 try

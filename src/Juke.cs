@@ -18,7 +18,7 @@ namespace Sydabex
     [Group("Juke")]
     public class Juke : ModuleBase
     {
-        public string dir = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + @"\songs\";
+        public string dir = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + "/songs/";
         private readonly AudioService _service;
 
         public Juke(AudioService service)
@@ -59,7 +59,7 @@ namespace Sydabex
                     await ReplyAsync($"Invalid Number. {songint}");
                     return;
                 }
-                string playbackdir = $"{dir}{queue}\\";
+                string playbackdir = $"{dir}{queue}/";
                 List<string> AlphaList = File.ReadAllLines(dir + queue + ".txt").ToList();
                 var names = AlphaList.Where((x, i) => i % 2 == 0);
                 var tracknames = AlphaList.Where((x, i) => i % 2 == 1);

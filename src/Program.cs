@@ -29,7 +29,8 @@ namespace Sydabex
             client = new DiscordSocketClient(new DiscordSocketConfig
             {
                 LogLevel = LogSeverity.Info,
-                WebSocketProvider = WS4NetProvider.Instance
+                WebSocketProvider = WS4NetProvider.Instance,
+                GatewayIntents = GatewayIntents.AllUnprivileged | GatewayIntents.MessageContent
             });
         }
 
@@ -38,7 +39,7 @@ namespace Sydabex
             client.Log += Logger;
             commands.Log += Logger;
 
-            string tokenpath = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + @"\conf\token.txt";
+            string tokenpath = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + "/conf/token.txt";
             string token = File.ReadAllText(tokenpath);
 
             await client.LoginAsync(TokenType.Bot, token);
@@ -46,7 +47,7 @@ namespace Sydabex
             
             // Modules are registered before services are built; module dependencies are resolved
             // from the provider passed at execution time.
-            await commands.AddModulesAsync(Assembly.GetEntryAssembly());
+            await commands.AddModulesAsync(Assembly.GetEntryAssembly(), null);
 
             ConfigureServices();
             // Waits forever; the bot runs on event handlers.

@@ -7,7 +7,6 @@ using Discord.Commands;
 using Discord.Audio;
 using Discord;
 using YoutubeExplode;
-using YoutubeExplode.Models.MediaStreams;
 using YoutubeSearch;
 
 namespace Sydabex
