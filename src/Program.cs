@@ -45,11 +45,10 @@ namespace Sydabex
             await client.LoginAsync(TokenType.Bot, token);
             await client.StartAsync();
             
-            // Modules are registered before services are built; module dependencies are resolved
-            // from the provider passed at execution time.
-            await commands.AddModulesAsync(Assembly.GetEntryAssembly(), null);
+            // Modules are registered with the services built: Discord.Net creates each module once
+            // as it registers it, and again from the provider passed at execution time.
+            await commands.AddModulesAsync(Assembly.GetEntryAssembly(), ConfigureServices());
 
-            ConfigureServices();
             // Waits forever; the bot runs on event handlers.
             await Task.Delay(-1);
         }
@@ -108,6 +107,15 @@ namespace Sydabex
                 await message.Channel.SendMessageAsync("Oh, that's bad.");
                 return;
             }
+            // The punchline ends the joke and resets the flag; checked first, as it holds "bad".
+            if (message.ToString().Equals("No, that's bad, he missed the haystack."))
+            {
+                if (jokelvl.Equals(1))
+                {
+                    jokelvl = 0;
+                    return;
+                }
+            }
             // While the joke is active, any message containing "good" or "bad" gets the opposite
             // reply.
             if (message.ToString().Contains("good"))
@@ -123,15 +131,6 @@ namespace Sydabex
                 if (jokelvl.Equals(1))
                 {
                     await message.Channel.SendMessageAsync("Oh, that's bad.");
-                    return;
-                }
-            }
-            // The punchline ends the joke and resets the flag.
-            if (message.ToString().Equals("No, that's bad, he missed the haystack."))
-            {
-                if (jokelvl.Equals(1))
-                {
-                    jokelvl = 0;
                     return;
                 }
             }

@@ -54,14 +54,14 @@ namespace Sydabex
             if (int.TryParse(text, out int rollmax))
             {
                 int random = _service.GetRand();
-                // int.MinValue stays negative after negation.
+                // Negative values fold onto 0..int.MaxValue; -(random + 1) keeps int.MinValue in range.
                 if (random < 0)
                 {
-                    random *= -1;
+                    random = -(random + 1);
                 }
-                // Integer division: with rollmax 6 the divisor is 357913940, so 0 to 2147483647
-                // maps to 0..6, giving rolls 1 to 7 at the very top.
-                double rolled = random / (int.MaxValue / rollmax - 1);
+                // Integer division: with rollmax 6 the divisor is 357913942, so 0 to 2147483647
+                // maps to 0..5, giving rolls 1 to 6.
+                double rolled = random / (int.MaxValue / rollmax + 1L);
                 int dicebal = System.Convert.ToInt32(rolled + 1);
                 await ReplyAsync($"Your Roll is {dicebal}");
             }
