@@ -82,9 +82,8 @@ namespace Sydabex
         [Command("Repeat",RunMode = RunMode.Async)]
         public async Task RepeatCmd()
         {
-            // Reads the guild's repeat file; a missing file throws here until something has left
-            // or toggled once. "-1" means repeat forever.
-            if(!File.ReadAllText(_service.lastplaypath + $"{Context.Guild.Id}" + ".repeat.txt").Equals("-1"))
+            // Reads the guild's repeat file; a missing file counts as off. "-1" means repeat forever.
+            if(!File.Exists(_service.lastplaypath + $"{Context.Guild.Id}" + ".repeat.txt") || !File.ReadAllText(_service.lastplaypath + $"{Context.Guild.Id}" + ".repeat.txt").Equals("-1"))
             {
                 
                 File.WriteAllText(_service.lastplaypath + $"{Context.Guild.Id}" + ".repeat.txt", "-1");

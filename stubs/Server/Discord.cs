@@ -1,7 +1,11 @@
-// Part of the Discord stand-in (see Program.cs): the REST API and the gateway.
+// Part of the Discord stand-in (see Program.cs): the REST API, the gateway and voice.
 using System;
 using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Net.WebSockets;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Threading;
@@ -20,6 +24,10 @@ namespace StandIn
         int sequence;
         long lastMessageId = 300000000000000000;
         bool messageContent;
+        ulong? botChannel;
+        readonly UdpClient udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        // Each stream of RTP packets, by the sequence number it sends next: its count, its last arrival.
+        readonly Dictionary<ushort, (int count, DateTime last)> streams = new Dictionary<ushort, (int, DateTime)>();
 
         public string Describe() => $"guild {GuildId}, #general {GeneralId}, voice General {VoiceId}, tester {TesterId}";
 
@@ -52,6 +60,9 @@ namespace StandIn
                 return Program.Json(message);
             });
             app.Map("/gateway", Gateway);
+            app.Map("/voice", Voice);
+            Task.Run(ReceiveVoice);
+            Task.Run(ReportStretches);
         }
 
         /// <summary>
@@ -108,10 +119,100 @@ namespace StandIn
                         await Dispatch("GUILD_CREATE", Guild());
                         Console.WriteLine("gateway: Sydabex identified" + (messageContent ? "" : ", without MessageContent"));
                         break;
+                    case 4:
+                        await VoiceStateUpdate((string)frame["d"]["channel_id"]);
+                        break;
                     case 6:
                         // No session is kept to resume: the client identifies again.
                         await Program.Send(socket, new { op = 9, d = false });
                         break;
+                }
+            }
+        }
+
+        async Task VoiceStateUpdate(string channel)
+        {
+            if (channel == null && botChannel == null)
+            {
+                return;
+            }
+            botChannel = channel == null ? null : ulong.Parse(channel);
+            Console.WriteLine("voice General: Sydabex " + (channel == null ? "left" : "joined"));
+            await Dispatch("VOICE_STATE_UPDATE", VoiceState(BotId, botChannel));
+            if (channel != null)
+            {
+                await Dispatch("VOICE_SERVER_UPDATE", new { token = Guid.NewGuid().ToString("N"), guild_id = S(GuildId), endpoint = "discord.com/voice" });
+            }
+        }
+
+        async Task Voice(HttpContext context)
+        {
+            var socket = await context.WebSockets.AcceptWebSocketAsync();
+            await Program.Send(socket, new { op = 8, d = new { heartbeat_interval = 13750 } });
+            for (JsonNode frame; (frame = await Program.Receive(socket)) != null;)
+            {
+                switch ((int)frame["op"])
+                {
+                    case 0:
+                        await Program.Send(socket, new { op = 2, d = new { ssrc = 1, ip = "127.0.0.1", port = ((IPEndPoint)udp.Client.LocalEndPoint).Port, modes = new[] { "aead_xchacha20_poly1305_rtpsize" } } });
+                        break;
+                    case 1:
+                        await Program.Send(socket, new { op = 4, d = new { mode = "aead_xchacha20_poly1305_rtpsize", secret_key = RandomNumberGenerator.GetBytes(32).Select(b => (int)b), dave_protocol_version = 0 } });
+                        break;
+                    case 3:
+                        await Program.Send(socket, new { op = 6, d = frame["d"] });
+                        break;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Answers IP discovery and counts the RTP packets of each stream.
+        /// </summary>
+        async Task ReceiveVoice()
+        {
+            while (true)
+            {
+                var received = await udp.ReceiveAsync();
+                byte[] packet = received.Buffer;
+                if (packet.Length == 74 && packet[1] == 1)
+                {
+                    var answer = new byte[74];
+                    answer[1] = 2;
+                    answer[3] = 70;
+                    Array.Copy(packet, 4, answer, 4, 4);
+                    Encoding.ASCII.GetBytes("127.0.0.1").CopyTo(answer, 8);
+                    answer[72] = (byte)(received.RemoteEndPoint.Port >> 8);
+                    answer[73] = (byte)received.RemoteEndPoint.Port;
+                    await udp.SendAsync(answer, received.RemoteEndPoint);
+                }
+                else if (packet.Length > 12 && packet[0] == 0x80)
+                {
+                    ushort sequence = (ushort)(packet[2] << 8 | packet[3]);
+                    lock (streams)
+                    {
+                        streams.Remove(sequence, out var stream);
+                        streams[(ushort)(sequence + 1)] = (stream.count + 1, DateTime.UtcNow);
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// A stretch of speaking ends when its stream has sent nothing for 200 ms (ten frames).
+        /// </summary>
+        async Task ReportStretches()
+        {
+            while (true)
+            {
+                await Task.Delay(50);
+                lock (streams)
+                {
+                    foreach (var ended in streams.Where(stream => DateTime.UtcNow - stream.Value.last > TimeSpan.FromMilliseconds(200)).ToList())
+                    {
+                        streams.Remove(ended.Key);
+                        Console.WriteLine(FormattableString.Invariant($"voice General: {ended.Value.count} packets ({ended.Value.count / 50.0:0.0} s)"));
+                    }
                 }
             }
         }
@@ -143,7 +244,6 @@ namespace StandIn
 
         object Guild()
         {
-            var voiceStates = new List<object> { VoiceState(TesterId, VoiceId) };
             return new
             {
                 id = S(GuildId),
@@ -160,7 +260,7 @@ namespace StandIn
                 guild_scheduled_events = new object[0],
                 channels = new[] { Channel(GeneralId, 0, "general"), Channel(VoiceId, 2, "General") },
                 members = new[] { Member(BotId), Member(TesterId) },
-                voice_states = voiceStates
+                voice_states = new[] { VoiceState(TesterId, VoiceId) }
             };
         }
 

@@ -33,6 +33,13 @@ namespace Sydabex.Tests
             File.WriteAllText(Path.Combine(Out, "conf/token.txt"), Token);
             File.Delete(Path.Combine(Out, "log.txt"));
             string ca = Path.Combine(Out, "standin-ca.pem");
+            // Tones of different lengths, so that packet counts tell the tracks apart.
+            Directory.CreateDirectory(Path.Combine(Out, "songs/a"));
+            foreach (var (file, seconds) in new[] { ("one", "1.5"), ("two", "2.5"), ("long", "4") })
+            {
+                Process.Start("ffmpeg", $"-v error -y -f lavfi -i sine=duration={seconds} {Out}/songs/a/{file}.ogg").WaitForExit();
+            }
+            File.WriteAllText(Path.Combine(Out, "songs/a.txt"), "One\none.ogg\nTwo\ntwo.ogg\nLong\nlong.ogg\n");
 
             server = Start(Path.Combine(root, "stubs/Server/bin", config, "net10.0/StandIn.dll") + " " + ca, Out, Said);
             Wait(Said, 0, "^stand-in: listening");
@@ -55,15 +62,16 @@ namespace Sydabex.Tests
         }
 
         /// <summary>
-        /// The first line from index <paramref name="from"/> on that matches, waiting for it.
+        /// The <paramref name="nth"/> line from index <paramref name="from"/> on that matches,
+        /// waiting for it.
         /// </summary>
-        public static string Wait(List<string> lines, int from, string pattern, int seconds = 30)
+        public static string Wait(List<string> lines, int from, string pattern, int seconds = 30, int nth = 1)
         {
             for (var until = DateTime.Now.AddSeconds(seconds); DateTime.Now < until; Thread.Sleep(50))
             {
                 lock (lines)
                 {
-                    string found = lines.Skip(from).FirstOrDefault(line => Regex.IsMatch(line, pattern));
+                    string found = lines.Skip(from).Where(line => Regex.IsMatch(line, pattern)).Skip(nth - 1).FirstOrDefault();
                     if (found != null)
                     {
                         return found;
@@ -91,6 +99,43 @@ namespace Sydabex.Tests
             }
             server.StandardInput.WriteLine(line);
             return mark;
+        }
+
+        /// <summary>
+        /// The stand-in's matching lines from index <paramref name="from"/> on, once none has come
+        /// for <paramref name="quiet"/> seconds.
+        /// </summary>
+        public List<string> UntilQuiet(int from, string pattern, double quiet)
+        {
+            var found = new List<string>();
+            for (var since = DateTime.Now; DateTime.Now - since < TimeSpan.FromSeconds(quiet); Thread.Sleep(50))
+            {
+                lock (Said)
+                {
+                    if (Said.Skip(from).Count(line => Regex.IsMatch(line, pattern)) > found.Count)
+                    {
+                        found = Said.Skip(from).Where(line => Regex.IsMatch(line, pattern)).ToList();
+                        since = DateTime.Now;
+                    }
+                }
+            }
+            return found;
+        }
+
+        /// <summary>
+        /// The packets of the <paramref name="nth"/> stretch of speaking from index
+        /// <paramref name="from"/> on.
+        /// </summary>
+        public int Packets(int from, int nth = 1) => int.Parse(Regex.Match(Wait(Said, from, "^voice General: \\d+ packets", 30, nth), "\\d+").Value);
+
+        /// <summary>
+        /// Out of voice, with nothing queued, before a voice job's test.
+        /// </summary>
+        public void Reset()
+        {
+            Type("!leave");
+            Say("!ClearQueue", "^#general Sydabex: Cleared");
+            UntilQuiet(0, "^voice General: \\d+ packets", 0.5);
         }
 
         public void Dispose()
