@@ -64,7 +64,12 @@ namespace Sydabex
         {
             if (ConnectedChannels.TryRemove(guild.Id, out IAudioClient client))
             {
+                // StopAsync returns before the client has disconnected, and a join before then loses
+                // its new connection, so leaving waits for the disconnect.
+                var disconnected = new TaskCompletionSource<bool>();
+                client.Disconnected += ex => Task.FromResult(disconnected.TrySetResult(true));
                 await client.StopAsync();
+                await disconnected.Task;
                 // Leaving always clears repeat, so a new session does not loop the last track.
                 File.WriteAllText(lastplaypath + $"{guild.Id}" + ".repeat.txt", "0");
                 Predicate<IGuild> guildFinder = lockgf => lockgf == guild;

@@ -137,10 +137,15 @@ namespace StandIn
                 return;
             }
             botChannel = channel == null ? null : ulong.Parse(channel);
-            Console.WriteLine("voice General: Sydabex " + (channel == null ? "left" : "joined"));
-            await Dispatch("VOICE_STATE_UPDATE", VoiceState(BotId, botChannel));
+            if (channel == null)
+            {
+                Console.WriteLine("voice General: Sydabex left");
+            }
+            // Discord would also send the bot's voice state with no channel on leaving; it is left
+            // out, since `next` rejoins at once and a late one stops the new connection.
             if (channel != null)
             {
+                await Dispatch("VOICE_STATE_UPDATE", VoiceState(BotId, botChannel.Value));
                 await Dispatch("VOICE_SERVER_UPDATE", new { token = Guid.NewGuid().ToString("N"), guild_id = S(GuildId), endpoint = "discord.com/voice" });
             }
         }
@@ -158,6 +163,7 @@ namespace StandIn
                         break;
                     case 1:
                         await Program.Send(socket, new { op = 4, d = new { mode = "aead_xchacha20_poly1305_rtpsize", secret_key = RandomNumberGenerator.GetBytes(32).Select(b => (int)b), dave_protocol_version = 0 } });
+                        Console.WriteLine("voice General: Sydabex joined");
                         break;
                     case 3:
                         await Program.Send(socket, new { op = 6, d = frame["d"] });
@@ -268,10 +274,10 @@ namespace StandIn
 
         static object Member(ulong id) => new { user = User(id), roles = new string[0], joined_at = "2026-01-01T00:00:00+00:00", deaf = false, mute = false };
 
-        static object VoiceState(ulong user, ulong? channel) => new
+        static object VoiceState(ulong user, ulong channel) => new
         {
             guild_id = S(GuildId),
-            channel_id = channel?.ToString(),
+            channel_id = S(channel),
             user_id = S(user),
             member = Member(user),
             session_id = "voice-" + user,

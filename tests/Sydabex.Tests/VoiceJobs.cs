@@ -33,6 +33,7 @@ namespace Sydabex.Tests
         public void LeaveResetsRepeat()
         {
             discord.Say("!join", "^voice General: Sydabex joined");
+            Thread.Sleep(500);
             File.WriteAllText(repeat, "-1");
             discord.Say("!leave", "^voice General: Sydabex left");
             for (int i = 0; i < 100 && File.ReadAllText(repeat) != "0"; i++)
