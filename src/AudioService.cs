@@ -184,11 +184,11 @@ namespace Sydabex
                 {
                     await channel.SendMessageAsync("You're not in a vaild Voice Channel");
                 }
-                // With queue "yes" the file is queued and then still played directly below.
                 if (queue.Equals("yes"))
                 {
                     await Queue("you", guild, target, channel, filePath);
                     await channel.SendMessageAsync($"{videoInfo.Title} has been added to the queue.");
+                    return;
                 }
                 await SendAudioAsync(guild, channel, filePath);
             }

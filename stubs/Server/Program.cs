@@ -1,7 +1,7 @@
 // Stand-in for the servers Sydabex talks to, which these machines can't reach: Discord's REST API,
-// gateway and voice (Discord.cs). It is no rebuild of them: one guild with a text channel
-// "general", a voice channel "General", the bot and one user "tester", and only what
-// Discord.Net 3.20.1 asks for in the bot's jobs. It serves HTTPS on 127.0.0.1:443 alone, maps the
+// gateway and voice (Discord.cs), YouTube and the Steam store's search (Catalog.cs). It is no
+// rebuild of them: one guild with a text channel "general", a voice channel "General", the bot
+// and one user "tester", a small catalog, and only what the bot's libraries ask for. It serves HTTPS on 127.0.0.1:443 alone, maps the
 // servers' names to that address in /etc/hosts and writes its own CA to the file named by its
 // argument, for the bot's SSL_CERT_FILE. Each line typed on stdin is a message from tester in
 // #general; what the servers see is printed on stdout.
@@ -26,7 +26,7 @@ namespace StandIn
 {
     class Program
     {
-        static readonly string[] Names = { "discord.com" };
+        static readonly string[] Names = { "discord.com", "www.youtube.com", "store.steampowered.com" };
         static readonly SemaphoreSlim sendLock = new SemaphoreSlim(1);
 
         static async Task Main(string[] args)
@@ -45,6 +45,8 @@ namespace StandIn
             app.UseWebSockets();
             var discord = new Discord();
             discord.Map(app);
+            var catalog = new Catalog();
+            catalog.Map(app);
             app.MapFallback(context =>
             {
                 Console.Error.WriteLine($"stand-in: no answer for {context.Request.Method} {context.Request.Host}{context.Request.Path}{context.Request.QueryString}");
@@ -54,6 +56,7 @@ namespace StandIn
             await app.StartAsync();
             File.WriteAllText(args.Length > 0 ? args[0] : "standin-ca.pem", caPem);
             Console.WriteLine($"stand-in: listening on 127.0.0.1:443; {discord.Describe()}");
+            Console.WriteLine($"catalog: {catalog.Describe()}");
 
             // Ends when stdin closes, or on a signal.
             var shutdown = app.WaitForShutdownAsync();

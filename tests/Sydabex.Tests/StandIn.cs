@@ -32,6 +32,7 @@ namespace Sydabex.Tests
             Out = Path.Combine(root, "src/bin", config, "net10.0");
             File.WriteAllText(Path.Combine(Out, "conf/token.txt"), Token);
             File.Delete(Path.Combine(Out, "log.txt"));
+            Array.ForEach(Directory.GetFiles(Path.Combine(Out, "down")), File.Delete);
             string ca = Path.Combine(Out, "standin-ca.pem");
             // Tones of different lengths, so that packet counts tell the tracks apart.
             Directory.CreateDirectory(Path.Combine(Out, "songs/a"));
