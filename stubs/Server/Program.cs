@@ -41,7 +41,7 @@ namespace StandIn
             builder.Logging.ClearProviders();
             var certificate = MakeCertificate(out string caPem);
             builder.WebHost.ConfigureKestrel(kestrel => kestrel.Listen(IPAddress.Loopback, 443, listen => listen.UseHttps(certificate)));
-            var app = builder.Build();
+            await using var app = builder.Build();
             app.UseWebSockets();
             var discord = new Discord();
             discord.Map(app);
@@ -64,7 +64,8 @@ namespace StandIn
             {
                 await discord.Say(line.Result);
             }
-            await app.StopAsync();
+            // Open WebSockets hold a graceful stop; it gives them a second.
+            await app.StopAsync(new CancellationTokenSource(1000).Token);
         }
 
         /// <summary>
