@@ -24,7 +24,7 @@ namespace StandIn
         int sequence;
         long lastMessageId = 300000000000000000;
         bool messageContent;
-        ulong? botChannel;
+        bool botInVoice;
         readonly UdpClient udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         // Each stream of RTP packets, by the sequence number it sends next: its count, its last arrival.
         readonly Dictionary<ushort, (int count, DateTime last)> streams = new Dictionary<ushort, (int, DateTime)>();
@@ -132,22 +132,20 @@ namespace StandIn
 
         async Task VoiceStateUpdate(string channel)
         {
-            if (channel == null && botChannel == null)
-            {
-                return;
-            }
-            botChannel = channel == null ? null : ulong.Parse(channel);
             if (channel == null)
             {
-                Console.WriteLine("voice General: Sydabex left");
+                // Discord would also send the bot's voice state with no channel; it is left out,
+                // since `next` rejoins at once and a late one stops the new connection.
+                if (botInVoice)
+                {
+                    Console.WriteLine("voice General: Sydabex left");
+                }
+                botInVoice = false;
+                return;
             }
-            // Discord would also send the bot's voice state with no channel on leaving; it is left
-            // out, since `next` rejoins at once and a late one stops the new connection.
-            if (channel != null)
-            {
-                await Dispatch("VOICE_STATE_UPDATE", VoiceState(BotId, botChannel.Value));
-                await Dispatch("VOICE_SERVER_UPDATE", new { token = Guid.NewGuid().ToString("N"), guild_id = S(GuildId), endpoint = "discord.com/voice" });
-            }
+            botInVoice = true;
+            await Dispatch("VOICE_STATE_UPDATE", VoiceState(BotId, ulong.Parse(channel)));
+            await Dispatch("VOICE_SERVER_UPDATE", new { token = Guid.NewGuid().ToString("N"), guild_id = S(GuildId), endpoint = "discord.com/voice" });
         }
 
         async Task Voice(HttpContext context)

@@ -113,9 +113,10 @@ namespace Sydabex.Tests
             {
                 lock (Said)
                 {
-                    if (Said.Skip(from).Count(line => Regex.IsMatch(line, pattern)) > found.Count)
+                    var now = Said.Skip(from).Where(line => Regex.IsMatch(line, pattern)).ToList();
+                    if (now.Count > found.Count)
                     {
-                        found = Said.Skip(from).Where(line => Regex.IsMatch(line, pattern)).ToList();
+                        found = now;
                         since = DateTime.Now;
                     }
                 }
