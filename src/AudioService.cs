@@ -164,10 +164,16 @@ namespace Sydabex
                 //Determine filename
                 var fileName = $"{videoInfo.Id}.{streamInfo.VideoQuality}.mp4";
                 string filePath = $"{youdownloadpath}{fileName}";
-                // A cached file plays at once and bypasses the queue option.
+                // A cached file skips the download, and is queued like one while the guild plays.
                 if (File.Exists(filePath))
                 {
                     await JoinAudio(guild, target);
+                    if (queue.Equals("yes"))
+                    {
+                        await Queue("you", guild, target, channel, filePath);
+                        await channel.SendMessageAsync($"{videoInfo.Title} has been added to the queue.");
+                        return;
+                    }
                     await SendAudioAsync(guild, channel, filePath);
                     return;
                 }

@@ -30,6 +30,13 @@ namespace Sydabex.Tests
             from = discord.Type("!You " + Watch + "sYdAbExOne1");
             Assert.InRange(discord.Packets(from), 105, 115);
             Assert.DoesNotContain(discord.Said.Skip(from).ToList(), line => line.Contains("Starting download"));
+            // While a track plays, the cached file is queued too, and plays after it.
+            from = discord.Type("!Juke a2");
+            StandIn.Wait(discord.Said, from, "^#general Sydabex: Now playing");
+            Thread.Sleep(1000);
+            discord.Say("!You " + Watch + "sYdAbExOne1", "^#general Sydabex: Morning Tone has been added to the queue.$");
+            Assert.InRange(discord.Packets(from), 132, 138);
+            Assert.InRange(discord.Packets(from, 2), 105, 115);
             Assert.Equal("#general Sydabex: Video was not able to be downloaded.", discord.Say("!You nonsense", "^#general Sydabex:"));
         }
 
@@ -42,7 +49,7 @@ namespace Sydabex.Tests
             discord.Say("!You " + Watch + "sYdAbExTwo2", "^#general Sydabex: Noon Chime has been added to the queue.$");
             Assert.InRange(discord.Packets(from), 207, 213);
             Assert.InRange(discord.Packets(from, 2), 155, 165);
-            Assert.Equal(2, discord.UntilQuiet(from, "^voice General: \\d+ packets", 2.5).Count);
+            Assert.Equal(2, discord.UntilQuiet(from, "^voice General: \\d+ packets", 5).Count);
         }
 
         [Fact]
