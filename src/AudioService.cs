@@ -12,6 +12,7 @@ using Discord.Commands;
 using Discord.WebSocket;
 using Microsoft.Extensions.DependencyInjection;
 using YoutubeExplode;
+using YoutubeExplode.Exceptions;
 using YoutubeExplode.Videos;
 using YoutubeExplode.Videos.Streams;
 using YoutubeSearch;
@@ -203,6 +204,10 @@ namespace Sydabex
                 await channel.SendMessageAsync($"Video was not able to be downloaded.");
             }
             catch (NullReferenceException)
+            {
+                await channel.SendMessageAsync($"Video does not exist. (Is it a Live video?)");
+            }
+            catch (VideoUnavailableException)
             {
                 await channel.SendMessageAsync($"Video does not exist. (Is it a Live video?)");
             }

@@ -37,6 +37,7 @@ namespace Sydabex.Tests
             discord.Say("!You " + Watch + "sYdAbExOne1", "^#general Sydabex: Morning Tone has been added to the queue.$");
             Assert.InRange(discord.Packets(from), 132, 138);
             Assert.InRange(discord.Packets(from, 2), 105, 115);
+            Assert.Equal("#general Sydabex: Video does not exist. (Is it a Live video?)", discord.Say("!You " + Watch + "zzzzzzzzzzz", "^#general Sydabex:"));
             Assert.Equal("#general Sydabex: Video was not able to be downloaded.", discord.Say("!You nonsense", "^#general Sydabex:"));
         }
 
