@@ -101,6 +101,9 @@ namespace Sydabex
                 }
                 catch (TaskCanceledException) { Console.WriteLine("FFMPEG Canceled"); }
                 catch (OperationCanceledException) { Console.WriteLine("FFMPEG Canceled"); }
+                // Any other failure frees the guild before it is passed on, so later plays are not
+                // queued behind a track that has ended.
+                catch (Exception) { LLock.Remove(guild); throw; }
                 await stream.FlushAsync().ConfigureAwait(false);
                 LLock.Remove(guild);
                 if (File.Exists(lastplaypath + $"{guild.Id}" + ".repeat.txt"))
