@@ -26,8 +26,15 @@ namespace Sydabex
         public async Task JoinCmd()
         {
             // If the caller is not in a voice channel, VoiceChannel is null and JoinAudio
-            // dereferences it.
-            await _service.JoinAudio(Context.Guild, (Context.User as IVoiceState).VoiceChannel);
+            // dereferences it; the caller is told, as YoutubeExDL tells it.
+            try
+            {
+                await _service.JoinAudio(Context.Guild, (Context.User as IVoiceState).VoiceChannel);
+            }
+            catch (NullReferenceException)
+            {
+                await ReplyAsync("You're not in a vaild Voice Channel");
+            }
         }
 
         [Command("leave", RunMode = RunMode.Async)]
@@ -75,7 +82,14 @@ namespace Sydabex
                 // Throws FileNotFoundException if this guild has never played anything, since
                 // SendAudioAsync writes this file.
                 string path = File.ReadAllText(_service.lastplaypath + $"{Context.Guild.Id}" + ".replay.txt");
-                await _service.JoinAudio(Context.Guild, (Context.User as IVoiceState).VoiceChannel);
+                try
+                {
+                    await _service.JoinAudio(Context.Guild, (Context.User as IVoiceState).VoiceChannel);
+                }
+                catch (NullReferenceException)
+                {
+                    await ReplyAsync("You're not in a vaild Voice Channel");
+                }
                 await _service.SendAudioAsync(Context.Guild, Context.Channel, path);
             }
         }

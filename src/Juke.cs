@@ -81,7 +81,14 @@ namespace Sydabex
                     return;
                 }
                 await ReplyAsync($"Now playing `{names.ElementAt(songint - 1)}`");
-                await _service.JoinAudio(Context.Guild, (Context.User as IVoiceState).VoiceChannel);
+                try
+                {
+                    await _service.JoinAudio(Context.Guild, (Context.User as IVoiceState).VoiceChannel);
+                }
+                catch (NullReferenceException)
+                {
+                    await ReplyAsync("You're not in a vaild Voice Channel");
+                }
                 await _service.SendAudioAsync(Context.Guild, Context.Message.Channel, $"{playbackdir}{tracknames.ElementAt(songint - 1)}");
                 return;
             }
