@@ -114,7 +114,7 @@ namespace Sydabex
         {
             int count = _service.LQueue.Count;
             await _service.YouClearQueue(Context.Guild);
-            await ReplyAsync($"Cleared {count} items from queue");
+            await ReplyAsync($"Cleared {count - _service.LQueue.Count} items from queue");
         }
     }
 }
