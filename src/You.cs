@@ -12,6 +12,7 @@ using YoutubeSearch;
 namespace Sydabex
 {
     [Group("You")]
+    [RequireContext(ContextType.Guild)]
     public class You : ModuleBase<ICommandContext>
     {
         private readonly AudioService _service;
