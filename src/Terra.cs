@@ -51,7 +51,7 @@ namespace Sydabex
         [Command("r")]
         public async Task RollCmd([Remainder] string text)
         {
-            if (int.TryParse(text, out int rollmax))
+            if (int.TryParse(text, out int rollmax) && rollmax > 0)
             {
                 int random = _service.GetRand();
                 // Negative values fold onto 0..int.MaxValue; -(random + 1) keeps int.MinValue in range.
@@ -96,7 +96,7 @@ namespace Sydabex
         /// </summary>
         public int GetRand()
         {
-            var provider = new RNGCryptoServiceProvider();
+            using var provider = new RNGCryptoServiceProvider();
             var bytes = new byte[4];
             provider.GetBytes(bytes);
             return BitConverter.ToInt32(bytes, 0);
