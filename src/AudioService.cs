@@ -56,9 +56,7 @@ namespace Sydabex
 
             IAudioClient audioClient = await target.ConnectAsync();
 
-            if (ConnectedChannels.TryAdd(guild.Id, audioClient))
-            {
-            }
+            ConnectedChannels.TryAdd(guild.Id, audioClient);
         }
 
         public async Task LeaveAudio(IGuild guild)
@@ -127,7 +125,7 @@ namespace Sydabex
                 }
                 // After the track and its repeats finish, the next queued item for this guild, if
                 // any, starts.
-                if (LQueue.Count() > 0)
+                if (LQueue.Count > 0)
                 {
                     await YouProcess(guild);
                 }
@@ -204,15 +202,15 @@ namespace Sydabex
             }
             catch (InvalidOperationException)
             {
-                await channel.SendMessageAsync($"Video was not able to be downloaded.");
+                await channel.SendMessageAsync("Video was not able to be downloaded.");
             }
             catch (NullReferenceException)
             {
-                await channel.SendMessageAsync($"Video does not exist. (Is it a Live video?)");
+                await channel.SendMessageAsync("Video does not exist. (Is it a Live video?)");
             }
             catch (VideoUnavailableException)
             {
-                await channel.SendMessageAsync($"Video does not exist. (Is it a Live video?)");
+                await channel.SendMessageAsync("Video does not exist. (Is it a Live video?)");
             }
             
         }
@@ -228,7 +226,6 @@ namespace Sydabex
                 
                 break;
             }
-            await Task.CompletedTask;
         }
         public Task Queue (string app, IGuild guild, IVoiceChannel target, IMessageChannel channel, string query)
         {

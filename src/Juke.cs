@@ -29,7 +29,7 @@ namespace Sydabex
         public async Task JukeCmd([Remainder] string parse)
         {
             // A single-character argument lists the named song list when "<parse>.txt" exists.
-            if (parse.Count().Equals(1))
+            if (parse.Length.Equals(1))
             {
                 var filenames = from file in Directory.EnumerateFiles(dir, "*") select Path.GetFileName(file);
 
@@ -48,11 +48,11 @@ namespace Sydabex
                     await ReplyAsync(output);
                 }
             }
-            if (parse.Count() > 1)
+            if (parse.Length > 1)
             {
                 // First character picks the list; the rest is the 1-based song number, so "b12"
                 // gives list "b", song 12.
-                string queue = parse.Remove(1, parse.Count() - 1);
+                string queue = parse.Remove(1, parse.Length - 1);
                 string songnumber = parse.Remove(0, 1);
                 if(!int.TryParse(songnumber, out int songint) || songint < 1)
                 {

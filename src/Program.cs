@@ -89,7 +89,7 @@ namespace Sydabex
 
             // Execute the command with the command context we just
             // created, along with the service provider for precondition checks.
-            var result = await commands.ExecuteAsync(context, argPos, services);
+            await commands.ExecuteAsync(context, argPos, services);
         }
 
         /// <summary>

@@ -29,14 +29,12 @@ namespace Sydabex
         [Command("ping")]
         public async Task PingCmd ()
         {
-            await ReplyAsync($"Pong!");
+            await ReplyAsync("Pong!");
         }
         [Command("steam")]
         public async Task SteamCmd([Remainder] string text)
         {
-            
-            string searchQuery = text;
-            List<Listing> results = Query.Search(searchQuery);
+            List<Listing> results = Query.Search(text);
             try
             {
                 // An empty result list throws ArgumentOutOfRangeException, which becomes the
@@ -67,19 +65,18 @@ namespace Sydabex
             }
             else
             {
-                await ReplyAsync($"Please Enter a Number");
+                await ReplyAsync("Please Enter a Number");
             }
         }
         [Command("ID")]
         public async Task IDCmd()
         {
-            await ReplyAsync($"Your ID is {Context.User.Id.ToString()}");
-            ulong uid = Context.User.Id;
+            await ReplyAsync($"Your ID is {Context.User.Id}");
         }
         [Command("GUILD")]
         public async Task GUILDCmd()
         {
-            await ReplyAsync($"Your Guild ID is {Context.Guild.Id.ToString()}");
+            await ReplyAsync($"Your Guild ID is {Context.Guild.Id}");
         }
         [Command("Sydabex")]
         public async Task TerraCmd()
