@@ -110,7 +110,7 @@ namespace Sydabex
             }
         }
         [Command("ClearQueue")]
-        public async Task ClearQueueCMD()
+        public async Task ClearQueueCmd()
         {
             int count = _service.LQueue.Count;
             await _service.YouClearQueue(Context.Guild);

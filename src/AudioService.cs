@@ -131,9 +131,9 @@ namespace Sydabex
                 }
             }
         }
-        public async Task SendAudioAsyncRepeat(IGuild guild, IMessageChannel msg, string path)
+        public async Task SendAudioAsyncRepeat(IGuild guild, IMessageChannel channel, string path)
         {
-            await SendAudioAsync(guild, msg, path);
+            await SendAudioAsync(guild, channel, path);
         }
         private Process CreateStream(string path)
         {
@@ -265,8 +265,8 @@ namespace Sydabex
         }
         public Task YouClearQueue (IGuild queueguild)
         {
-            Predicate<Queue> x = queuegf => queuegf.Guild == queueguild;
-            LQueue.RemoveAll(x);
+            Predicate<Queue> guildFinder = queuegf => queuegf.Guild == queueguild;
+            LQueue.RemoveAll(guildFinder);
             return Task.CompletedTask;
         }
     }

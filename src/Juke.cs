@@ -52,15 +52,15 @@ namespace Sydabex
             {
                 // First character picks the list; the rest is the 1-based song number, so "b12"
                 // gives list "b", song 12.
-                string queue = parse.Remove(1, parse.Length - 1);
+                string list = parse.Remove(1, parse.Length - 1);
                 string songnumber = parse.Remove(0, 1);
                 if(!int.TryParse(songnumber, out int songint) || songint < 1)
                 {
                     await ReplyAsync($"Invalid Number. {songint}");
                     return;
                 }
-                string playbackdir = $"{dir}{queue}/";
-                List<string> AlphaList = File.ReadAllLines(dir + queue + ".txt").ToList();
+                string playbackdir = $"{dir}{list}/";
+                List<string> AlphaList = File.ReadAllLines(dir + list + ".txt").ToList();
                 var names = AlphaList.Where((x, i) => i % 2 == 0);
                 var tracknames = AlphaList.Where((x, i) => i % 2 == 1);
                 // Song 12 needs at least 24 lines in the list file.

@@ -60,8 +60,8 @@ namespace Sydabex
                 // Integer division: with rollmax 6 the divisor is 357913942, so 0 to 2147483647
                 // maps to 0..5, giving rolls 1 to 6.
                 double rolled = random / (int.MaxValue / rollmax + 1L);
-                int dicebal = System.Convert.ToInt32(rolled + 1);
-                await ReplyAsync($"Your Roll is {dicebal}");
+                int roll = System.Convert.ToInt32(rolled + 1);
+                await ReplyAsync($"Your Roll is {roll}");
             }
             else
             {
